@@ -42,7 +42,6 @@ namespace RFIDLib.Tests
         public void Dispose()
         {
             m_reader?.Stop();
-            Thread.Sleep(300);
         }
 
         [Fact]
