@@ -87,7 +87,7 @@ namespace RFIDLib
                                     break;
                                 }
                             }
-                            else
+                            else if (nRevLength >= 6)
                                 break;
 
                         }

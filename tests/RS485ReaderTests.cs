@@ -29,6 +29,19 @@ namespace RFIDLib.Tests
             m_bus?.Close();
         }
 
+        // Opens a pty pair COMn and busN in the working directory; returns n, with busN as m_bus.
+        private int OpenBus()
+        {
+            int n = Interlocked.Increment(ref s_portNumber);
+            File.Delete("COM" + n);
+            File.Delete("bus" + n);
+            m_socat = Process.Start("socat", $"pty,rawer,link=COM{n} pty,rawer,link=bus{n}");
+            Assert.True(SpinWait.SpinUntil(() => File.Exists("COM" + n) && File.Exists("bus" + n), 5000));
+            m_bus = new SerialPort("bus" + n);
+            m_bus.Open();
+            return n;
+        }
+
         [Theory]
         [InlineData("RS485Reader_2", "2", "30000:v", 30000, true, false, 0, 0, false)]
         [InlineData("RS485Reader_2_Key", "2_Key", "7000:v:k", 7000, true, true, 0, 0, false)]
@@ -37,14 +50,7 @@ namespace RFIDLib.Tests
         public void PollsEachReaderOnTheBus(string strClass, string strFormat, string strTag, long tagID,
             bool bVoltLow, bool bPressKey, int wakeupSrcID, int signalStrength, bool bLatestOnly)
         {
-            // COMn and busN are the two ends of a pty pair in the working directory.
-            int n = Interlocked.Increment(ref s_portNumber);
-            File.Delete("COM" + n);
-            File.Delete("bus" + n);
-            m_socat = Process.Start("socat", $"pty,rawer,link=COM{n} pty,rawer,link=bus{n}");
-            Assert.True(SpinWait.SpinUntil(() => File.Exists("COM" + n) && File.Exists("bus" + n), 5000));
-            m_bus = new SerialPort("bus" + n);
-            m_bus.Open();
+            int n = OpenBus();
             SimReader[] sims = { new SimReader(strFormat, 1, new[] { strTag }), new SimReader(strFormat, 2, new[] { "5" }) };
             new Thread(() => SimReader.Serve(m_bus.BaseStream, sims)) { IsBackground = true }.Start();
 
@@ -67,6 +73,35 @@ namespace RFIDLib.Tests
             Assert.Contains(listTag, tag => tag.readerID == 2);
             // _2 and _2_Key keep every reading; _5 and _DualBand the latest per tag ID.
             Assert.Equal(bLatestOnly, listFirst.Count == 1);
+        }
+
+        [Fact]
+        public void ParsesAReplyThatArrivesInPieces()
+        {
+            int n = OpenBus();
+            new Thread(() =>
+            {
+                // Each poll gets its frame in two writes, the first shorter than six bytes.
+                byte[] frame = { 0xff, 0xff, 1, 1, 0x01, 0, 0, 1, 2, 0xee, 0xee };
+                byte[] poll = new byte[4];
+                try
+                {
+                    while (m_bus.BaseStream.Read(poll, 0, 4) > 0)
+                    {
+                        m_bus.BaseStream.Write(frame, 0, 3);
+                        Thread.Sleep(150);
+                        m_bus.BaseStream.Write(frame, 3, frame.Length - 3);
+                    }
+                }
+                catch (Exception e) when (e is IOException || e is ObjectDisposedException)
+                {
+                }
+            }) { IsBackground = true }.Start();
+
+            m_reader = RFIDReaderFactory.GetRfidReader("RS485Reader_5");
+            m_reader.SetReaderList(new List<byte> { 1 });
+            m_reader.Start(n + ",9600,0");
+            Assert.True(SpinWait.SpinUntil(() => m_reader.GetTagData().Any(tag => tag.tagID == 258), 5000));
         }
     }
 }
