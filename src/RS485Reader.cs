@@ -44,9 +44,9 @@ namespace RFIDLib
         {
             byte[] sndBuf = new byte[] { 0x01, 0x04, 0x01, 0x03 };
 
-            int timeoutCount = 0;
             // Sized once from the reader list; changing it with SetReaderList after Start can
-            // overrun this array.
+            // overrun these arrays.
+            int[] timeoutCount = new int[m_listReaderID.Count];
             bool[] bDevState = new bool[m_listReaderID.Count];
             for (int i = 0; i < bDevState.Length; i++ )
             {
@@ -96,7 +96,7 @@ namespace RFIDLib
 
                     if (nRevLength > 0)
                     {
-                        timeoutCount = 0;
+                        timeoutCount[j] = 0;
                         if (!bDevState[j])
                         {
                             bDevState[j] = true;
@@ -105,10 +105,9 @@ namespace RFIDLib
                     }
                     else
                     {
-                        // The counter is shared across all readers, so a silent reader may go
-                        // offline after just one poll if others before it also timed out.
-                        timeoutCount++;
-                        if (timeoutCount >= 3)
+                        // Each reader goes offline after 3 silent polls of its own in a row.
+                        timeoutCount[j]++;
+                        if (timeoutCount[j] >= 3)
                         {
                             if (bDevState[j])
                             {

@@ -103,5 +103,26 @@ namespace RFIDLib.Tests
             m_reader.Start(n + ",9600,0");
             Assert.True(SpinWait.SpinUntil(() => m_reader.GetTagData().Any(tag => tag.tagID == 258), 5000));
         }
+
+        [Fact]
+        public void ReportsASilentReaderOffLineWhileAnotherAnswers()
+        {
+            int n = OpenBus();
+            SimReader[] sims = { new SimReader("5", 1, new[] { "258" }), new SimReader("5", 2, new[] { "300" }) };
+            new Thread(() => SimReader.Serve(m_bus.BaseStream, sims)) { IsBackground = true }.Start();
+
+            ConcurrentQueue<string> online = new ConcurrentQueue<string>();
+            ConcurrentQueue<byte> offline = new ConcurrentQueue<byte>();
+            m_reader = RFIDReaderFactory.GetRfidReader("RS485Reader_5");
+            m_reader.OnLineNotify += (devID, data) => online.Enqueue(devID + "," + (data ?? "null"));
+            m_reader.OffLineNotify += (devID, data) => offline.Enqueue(devID);
+            m_reader.SetReaderList(new List<byte> { 1, 2 });
+            m_reader.Start(n + ",9600,0");
+            Assert.True(SpinWait.SpinUntil(() => online.Count == 2, 10000));
+            // Reader 2 falls silent: three polls of about 10 s each go unanswered.
+            sims[1].Address = 9;
+            Assert.True(SpinWait.SpinUntil(() => !offline.IsEmpty, 45000));
+            Assert.Equal(new byte[] { 2 }, offline);
+        }
     }
 }
