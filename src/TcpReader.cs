@@ -7,7 +7,9 @@ namespace RFIDLib
 {
     public abstract class TcpReader:RFIDReader
     {
-        protected string m_strReaderIP = "";
+        // One value per client thread: each reader's thread sets it and its Parse reads it.
+        [ThreadStatic]
+        protected static string m_strReaderIP;
 
         public override void Start(string strParam)
         {
@@ -61,8 +63,8 @@ namespace RFIDLib
 
 
         /// <summary>
-        /// Each accepted reader gets its own thread, so all readers share m_strReaderIP and the tag
-        /// buffer.
+        /// Each accepted reader gets its own thread, with its own m_strReaderIP; all readers share
+        /// the tag buffer.
         /// </summary>
         private void ListenerThreadProc(object obj)
         {
@@ -96,8 +98,7 @@ namespace RFIDLib
             string strClientEndPoint = tcpClient.Client.RemoteEndPoint.ToString(); //包含IP和端口号
             string[] strAddressAndPort = strClientEndPoint.Split(':');
             string strIP = strAddressAndPort[0];
-            // Shared field: with several readers connected, parsed tags take the IP of whichever
-            // client set it last.
+            // Set on this client's thread, so tags parsed here take this reader's IP.
             m_strReaderIP = strIP;
             // Zero means no valid address reply, so the connection is dropped without going
             // online.

@@ -30,12 +30,15 @@ namespace RFIDLib.Tests
             m_reader.Start("127.0.0.1," + m_port);
         }
 
-        // Connects a stand-in reader and waits until the library reports it on line.
-        private TcpClient ConnectOnLine(SimReader sim)
+        // Connects a stand-in reader from a loopback address and waits until the library reports
+        // it on line.
+        private TcpClient ConnectOnLine(SimReader sim, string strLocalIP = "127.0.0.1")
         {
-            TcpClient client = new TcpClient("127.0.0.1", m_port);
+            int nOnline = m_online.Count;
+            TcpClient client = new TcpClient(new IPEndPoint(IPAddress.Parse(strLocalIP), 0));
+            client.Connect("127.0.0.1", m_port);
             new Thread(() => SimReader.Serve(client.GetStream(), new[] { sim })) { IsBackground = true }.Start();
-            Assert.True(SpinWait.SpinUntil(() => !m_online.IsEmpty, 10000));
+            Assert.True(SpinWait.SpinUntil(() => m_online.Count > nOnline, 10000));
             return client;
         }
 
@@ -59,6 +62,21 @@ namespace RFIDLib.Tests
             Assert.All(listTag, tag => Assert.Equal((5, "127.0.0.1"), (tag.readerID, tag.strReaderIP)));
             Assert.Empty(m_reader.GetTagData());
             Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", m_port));
+        }
+
+        [Fact]
+        public void StampsTagsWithTheIPOfTheReaderThatSentThem()
+        {
+            Start("TcpReader_5");
+            using TcpClient first = ConnectOnLine(new SimReader("5", 5, new[] { "258" }));
+            using TcpClient second = ConnectOnLine(new SimReader("5", 6, new[] { "300" }), "127.0.0.2");
+            m_reader.GetTagData();
+            Thread.Sleep(500);
+            m_reader.Stop();
+            Thread.Sleep(300);
+
+            Assert.Equal(new[] { (5, "127.0.0.1"), (6, "127.0.0.2") },
+                m_reader.GetTagData().OrderBy(tag => tag.readerID).Select(tag => ((int)tag.readerID, tag.strReaderIP)));
         }
 
         [Theory]
