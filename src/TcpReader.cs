@@ -238,8 +238,9 @@ namespace RFIDLib
                 }
             }
             tcpClient.Client.Close();
-            // Offline is reported on a socket error while running; after Stop no event is sent.
-            if (m_bRunning)
+            // Offline is reported on a socket error while running for a reader still on line;
+            // after Stop no event is sent.
+            if (m_bRunning && bOnline)
                 DeviceOffLine(devID, strIP);
         }
 
