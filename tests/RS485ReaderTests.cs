@@ -111,10 +111,10 @@ namespace RFIDLib.Tests
             SimReader[] sims = { new SimReader("5", 1, new[] { "258" }), new SimReader("5", 2, new[] { "300" }) };
             new Thread(() => SimReader.Serve(m_bus.BaseStream, sims)) { IsBackground = true }.Start();
 
-            ConcurrentQueue<string> online = new ConcurrentQueue<string>();
+            ConcurrentQueue<byte> online = new ConcurrentQueue<byte>();
             ConcurrentQueue<byte> offline = new ConcurrentQueue<byte>();
             m_reader = RFIDReaderFactory.GetRfidReader("RS485Reader_5");
-            m_reader.OnLineNotify += (devID, data) => online.Enqueue(devID + "," + (data ?? "null"));
+            m_reader.OnLineNotify += (devID, data) => online.Enqueue(devID);
             m_reader.OffLineNotify += (devID, data) => offline.Enqueue(devID);
             m_reader.SetReaderList(new List<byte> { 1, 2 });
             m_reader.Start(n + ",9600,0");

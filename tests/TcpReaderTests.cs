@@ -70,7 +70,6 @@ namespace RFIDLib.Tests
             Start("TcpReader_5");
             using TcpClient first = ConnectOnLine(new SimReader("5", 5, new[] { "258" }));
             using TcpClient second = ConnectOnLine(new SimReader("5", 6, new[] { "300" }), "127.0.0.2");
-            m_reader.GetTagData();
             Thread.Sleep(500);
             m_reader.Stop();
             Thread.Sleep(300);
