@@ -14,8 +14,7 @@ namespace RFIDLib
             Assembly asmb = Assembly.GetExecutingAssembly();
             // Only types in the RFIDLib namespace of this assembly are found; an unknown name
             // yields null from CreateInstance, so the cast returns null rather than throwing.
-            object obj = asmb.CreateInstance("RFIDLib." + strName);
-            return (RFIDReader)obj;
+            return (RFIDReader)asmb.CreateInstance("RFIDLib." + strName);
         }
     }
 }

@@ -143,7 +143,7 @@ namespace RFIDLib
             {
                 uint tagID = ((uint)recvBuf[i]) & 0x7f;
                 tagID <<= 8;
-                tagID |= (uint)recvBuf[i + 1];
+                tagID |= recvBuf[i + 1];
 
                 TAGDATA tagData = new TAGDATA();
                 tagData.readerID = recvBuf[2];
@@ -172,7 +172,7 @@ namespace RFIDLib
                 // 13-bit ID; bit 7 is low battery, bit 6 is key state.
                 uint tagID = ((uint)recvBuf[i]) & 0x1f;
                 tagID <<= 8;
-                tagID |= (uint)recvBuf[i + 1];
+                tagID |= recvBuf[i + 1];
 
                 TAGDATA tagData = new TAGDATA();
                 tagData.readerID = recvBuf[2];

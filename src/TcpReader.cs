@@ -313,7 +313,7 @@ namespace RFIDLib
                 // with low battery.
                 uint tagID = ((uint)recvBuf[i]) & 0x7f;
                 tagID <<= 8;
-                tagID |= (uint)recvBuf[i + 1];
+                tagID |= recvBuf[i + 1];
 
                 TAGDATA tagData = new TAGDATA();
                 tagData.readerID = recvBuf[2];
@@ -350,7 +350,7 @@ namespace RFIDLib
                 // 0x0123, low battery, key pressed.
                 uint tagID = ((uint)recvBuf[i]) & 0x1f;
                 tagID <<= 8;
-                tagID |= (uint)recvBuf[i + 1];
+                tagID |= recvBuf[i + 1];
 
                 TAGDATA tagData = new TAGDATA();
                 tagData.readerID = recvBuf[2];
